@@ -13,14 +13,14 @@ public sealed record AddCaption(string TrackId, long Start, long Length,
     public override EditResult Apply(Project project)
     {
         var track = ProjectQueries.FindTrack(project, TrackId);
-        if (track == null || track.Kind != TrackKind.Caption)
+        if (track == null || track.Kind != TrackKind.Subtitle)
             return CommandHelpers.Refuse(project, "자막 트랙을 찾을 수 없습니다");
         if (Length < 1)
             return CommandHelpers.Refuse(project, "자막 길이가 1 프레임보다 짧습니다");
 
         // Placement may move the requested spot into free space; null means no gap fits, and the
         // edit is refused.
-        var spot = Placement.Place(track.Clips, Start, Length);
+        var spot = Placement.Place([track.Clips], Start, Length);
         if (spot == null)
             return CommandHelpers.Refuse(project, "자막을 놓을 자리가 없습니다 · 다른 자막 사이가 모자랍니다");
 

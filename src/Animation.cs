@@ -2,8 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Runtime.InteropServices;
-using EVRARO.Base;
-using EVRARO.Ui;
 
 namespace EVRARO.Editing;
 

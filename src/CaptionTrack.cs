@@ -157,3 +157,9 @@ public static class CaptionTrack
         }
     }
 }
+
+// One subtitle stream: its title, its language, the SRT text, and where it was written.
+public sealed record CaptionTrackFile(string Title, string Language, string Text)
+{
+    public string Path { get; init; } = "";
+}

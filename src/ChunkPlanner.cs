@@ -118,7 +118,7 @@ public static class ChunkPlanner
             // 조각 경계를 구간 시작에 놓인 첫 미디어 클립의 시작에 맞춘다.
             long anchor = from;
             foreach (var track in tracks)
-                if (SliceContext.ClipAt(track, from) is MediaClip clip) { anchor = clip.Start; break; }
+                if (ProjectQueries.ClipAt(track, from) is MediaClip clip) { anchor = clip.Start; break; }
             // Next position is the next multiple of max after anchor; e.g. anchor 10, max 29, pos
             // 15 gives 39.
             for (var pos = from; pos < to; pos = anchor + (pos - anchor) / max * max + max)

@@ -55,7 +55,7 @@ public sealed record SplitClips(IReadOnlyList<string> ClipIds, long At, bool Wit
 
 /// <summary>클립의 한쪽 끝을 끈다. NewEdge는 타임라인 프레임(새 시작 또는 새 끝)이다.</summary>
 public sealed record TrimClip(string ClipId, ClipEdge Edge, long NewEdge, bool Ripple = false,
-                              bool WithLinked = true) : EditCommand
+                              bool WithLinked = true) : EditCommand("클립 다듬음")
 {
     public override EditResult Apply(Project project)
     {

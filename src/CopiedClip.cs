@@ -1,7 +1,5 @@
 using System.Linq;
 
-using EVRARO.Media;
-using EVRARO.Projects;
 
 namespace EVRARO.Editing;
 

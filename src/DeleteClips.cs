@@ -6,7 +6,7 @@ using System.Linq;
 namespace EVRARO.Editing;
 
 /// <summary>지운 몸통의 쌍도 같이 간다</summary>
-public sealed record DeleteClips(IReadOnlyList<string> ClipIds, bool Ripple, bool WithLinked = true) : EditCommand
+public sealed record DeleteClips(IReadOnlyList<string> ClipIds, bool Ripple, bool WithLinked = true) : EditCommand("클립 뺌")
 {
     public override EditResult Apply(Project project)
     {

@@ -1,9 +1,5 @@
 using System.Linq;
 
-using EVRARO.Clips;
-using EVRARO.Effects;
-using EVRARO.Media;
-using EVRARO.Projects;
 
 namespace EVRARO.Editing;
 

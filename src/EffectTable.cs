@@ -21,7 +21,7 @@ public abstract class Effect {
 
     public virtual MediaClip Clean(MediaClip clip) => clip;
 
-    public virtual (Clip, Clip) Split(Clip front, Clip back, long offset) => (front, back);
+    public virtual (Clip Front, Clip Back) Split(Clip front, Clip back, long offset) => (front, back);
 
     public virtual Clip MoveStart(Clip clip, long by) => clip;
 

@@ -61,7 +61,7 @@ public static class EncodeArguments
     }
 
     // How the muxer is told what to write and where. Containers whose header the muxer handles itself get only the format; the others get `faststart`, which moves the moov to the front after writing.
-    public static string[] Tail(string container, string output) => ExportContainers.Get(container).Header == ContainerHeader.MuxerOption
+    public static string[] Tail(string container, string output) => ExportContainers.Get(container).Header == ExportHeader.MuxerOption
         ? ["-f", ExportContainers.Get(container).Muxer, output]
         : ["-movflags", "+faststart", "-f", ExportContainers.Get(container).Muxer, output];
 
@@ -69,7 +69,7 @@ public static class EncodeArguments
     public static string[] Tail(string container, string output, long? moovReserve)
     {
         // A null reserve means faststart was asked for.
-        if (moovReserve == null || ExportContainers.Get(container).Header == ContainerHeader.MuxerOption) return Tail(container, output);
+        if (moovReserve == null || ExportContainers.Get(container).Header == ExportHeader.MuxerOption) return Tail(container, output);
         long reserve = moovReserve.Value;
         // The moov is written into space reserved at the front, so no second pass is needed to
         // move it; if too small, ffmpeg fails (see MoovTooSmall).

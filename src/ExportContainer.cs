@@ -58,3 +58,13 @@ public sealed record ExportContainer(
     public sealed record FastExportResult(int Pieces, double EncodedSeconds, double CopiedSeconds, string Encoder);
 
     public sealed record PieceCut(MediaSource Source, int Sides);
+
+    /// <summary>Where a container keeps its index: at the front (moov), or wherever its muxer's own options say.</summary>
+    public enum ExportHeader { MoovFront, MuxerOption }
+
+    /// <summary>Sources a save needs that cannot be found; nothing is written.</summary>
+    public sealed class OfflineSourcesException(IReadOnlyList<MediaSource> sources)
+        : Exception("원본을 찾을 수 없습니다 · " + string.Join(", ", sources.Select(s => string.IsNullOrEmpty(s.Name) ? s.Id : s.Name)))
+    {
+        public IReadOnlyList<MediaSource> Sources { get; } = sources;
+    }

@@ -31,7 +31,7 @@ public sealed class FadeEffect : Effect
 
     public override MediaClip Clean(MediaClip clip) => (MediaClip)FitToLength(clip, false);
 
-    public override (Clip, Clip) Split(Clip front, Clip back, long offset) {
+    public override (Clip Front, Clip Back) Split(Clip front, Clip back, long offset) {
         if (front is not MediaClip left || back is not MediaClip right) return (front, back);
         // After a split the left piece keeps only the fade-in and the right piece only the
         // fade-out, each refit to its new length.

@@ -39,7 +39,7 @@ internal static class MediaPlacing
         }
         // Title tracks hold only captions, so media is refused there before the source is added to
         // the project.
-        if (on.Kind == TrackKind.Title)
+        if (on.Kind == TrackKind.Subtitle)
         {
             return CommandHelpers.Refuse(project, "자막 트랙에는 영상을 놓을 수 없습니다");
         }
@@ -122,7 +122,7 @@ internal static class MediaPlacing
 
         // 자리 — 어느 트랙에도 비집지 않는다(그림과 소리가 한 걸음이 되려면 같은 시각의 빈 곳으로 들어가야 한다).
         var band = new List<IReadOnlyList<Clip>>();
-        band.AddRange(lanes.Select(t => t.Clips));
+        band.AddRange(lanes.Select(t => (IReadOnlyList<Clip>)t.Clips));
         // All lanes are placed together, so the chosen time is free on each of them and linked
         // clips stay aligned.
         var fit = Placement.Place(band, at, count);

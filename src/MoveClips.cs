@@ -25,7 +25,7 @@ public sealed record MoveClips(IReadOnlyList<string> ClipIds, long Delta, int Tr
         foreach (var (track, clip) in moving)
         {
             var slot = ProjectQueries.IndexOf(project, track.Id) + TrackShift;
-            if (slot < 0) return CommandHelpers.Refuse(project, TrackKinds.Label(track.Kind) + " 보다 앞 트랙은 없습니다");
+            if (slot < 0) return CommandHelpers.Refuse(project, TrackKinds.Label(track.Kind, 0) + " 보다 앞 트랙은 없습니다");
             // Slots are counted per track kind, so a shift past eight tracks of the same kind is
             // refused rather than creating a ninth.
             if (slot >= 8) return CommandHelpers.Refuse(project, $"트랙은 종류마다 {8}개까지입니다");

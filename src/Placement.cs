@@ -37,7 +37,7 @@ public static class Placement
 
    // OPEN-SPOT PLACE; null = nothing fits
 
-   public static (long at, long len)? Place( IReadOnlyList<IReadOnlyList<Clip>> lanes, long start, long length )
+   public static (long Start, long Length)? Place( IReadOnlyList<IReadOnlyList<Clip>> lanes, long start, long length )
       {
       if( length < 1 || lanes.Count == 0 ) return null;
       

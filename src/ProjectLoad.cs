@@ -4,7 +4,6 @@ using System.IO.MemoryMappedFiles;
 using System.Numerics;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using EVRARO.Media;
 
 namespace EVRARO.Editing;
 

@@ -79,11 +79,11 @@ public static class ProjectQueries
     public static TrackKind KindOf(Clip clip) => TrackKinds.Of(clip);
 
     /// <summary>The tracks of one kind in top-to-bottom order.</summary>
-    public static ImmutableArray<Track> TracksOf(Project project, TrackKind kind)
+    public static ImmutableArray<Track> TracksOf(this Project project, TrackKind kind)
         => [.. project.Tracks.Where(t => t.Kind == kind)];
 
     /// <summary>The track with the given identifier, or <see langword="null"/> when there is none.</summary>
-    public static Track? FindTrack(Project project, string trackId)
+    public static Track? FindTrack(this Project project, string trackId)
         => string.IsNullOrEmpty(trackId) ? null : Index(project).Tracks.GetValueOrDefault(trackId);
 
     /// <summary>The position of the identified track within its kind: V1, V2, A1 ...</summary>
@@ -124,7 +124,7 @@ public static class ProjectQueries
     public static Track? FirstTrack(Project project, TrackKind kind) => TrackAt(project, kind, 0);
 
     /// <summary>Every clip of the project with the track it sits on, top track first.</summary>
-    public static IEnumerable<(Track Track, Clip Clip)> AllClips(Project project)
+    public static IEnumerable<(Track Track, Clip Clip)> AllClips(this Project project)
     {
         foreach (var track in project.Tracks)
             foreach (var clip in track.Clips)
@@ -132,7 +132,7 @@ public static class ProjectQueries
     }
 
     /// <summary>The clip with the given identifier, or <see langword="null"/> when there is none.</summary>
-    public static Clip? FindClip(Project project, string clipId) => Locate(project, clipId)?.Clip;
+    public static Clip? FindClip(this Project project, string clipId) => Locate(project, clipId)?.Clip;
 
     /// <summary>The track carrying the clip with the given identifier, or <see langword="null"/> when there is none.</summary>
     public static Track? TrackOf(Project project, string clipId) => Locate(project, clipId)?.Track;
@@ -145,7 +145,7 @@ public static class ProjectQueries
     }
 
     /// <summary>The media source with the given identifier, or <see langword="null"/> when there is none.</summary>
-    public static MediaSource? FindSource(Project project, string sourceId)
+    public static MediaSource? FindSource(this Project project, string sourceId)
         => string.IsNullOrEmpty(sourceId) ? null : Index(project).Sources.GetValueOrDefault(sourceId);
 
     /// <summary>The media source behind <paramref name="clip"/>, or <see langword="null"/> when it is not a media clip.</summary>
@@ -243,7 +243,7 @@ public static class ProjectQueries
 
     /// <summary>Every clip the half-open range [<paramref name="from"/>, <paramref name="to"/>) overlaps, by track.</summary>
     /// <remarks>None from a disabled track when <paramref name="enabledOnly"/> is set.</remarks>
-    public static ImmutableArray<(Track Track, Clip Clip)> ClipsIn(Project project, long from, long to, bool enabledOnly = false)
+    public static ImmutableArray<(Track Track, Clip Clip)> ClipsIn(this Project project, long from, long to, bool enabledOnly = false)
     {
         var found = ImmutableArray.CreateBuilder<(Track, Clip)>();
         // An empty or reversed range overlaps nothing.
@@ -271,7 +271,7 @@ public static class ProjectQueries
         var points = new SortedSet<long> { 0 };
         foreach (var track in project.Tracks)
         {
-            if (!captions && track.Kind == TrackKind.Caption) continue;
+            if (!captions && track.Kind == TrackKind.Subtitle) continue;
             foreach (var clip in track.Clips)
             {
                 // Excluded clips, such as the ones being dragged, must not snap to their own

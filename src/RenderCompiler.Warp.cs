@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using EVRARO.Graphics;
 
 namespace EVRARO.Editing;
 

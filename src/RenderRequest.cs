@@ -38,3 +38,12 @@ public sealed record BurnOptions {
 	// Folder for temporary files written during the burn.
 	public string TempFolder { get; init; }
 }
+
+// What a render is for: preview favours speed, export quality.
+public enum RenderPurpose { Preview, Export }
+
+// The compiler behind every render.
+public interface IRenderCompiler
+{
+	FfmpegJob Compile(RenderRequest request);
+}

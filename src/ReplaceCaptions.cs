@@ -11,7 +11,7 @@ public sealed record ReplaceCaptions(string TrackId, IReadOnlyList<CaptionClip> 
     : EditCommand("자막 불러옴") {
     public override EditResult Apply(Project project) {
         var track = ProjectQueries.FindTrack(project, TrackId);
-        if (track is null || track.Kind != TrackKind.Caption) return CommandHelpers.Refuse(project, "자막 트랙을 찾을 수 없습니다");
+        if (track is null || track.Kind != TrackKind.Subtitle) return CommandHelpers.Refuse(project, "자막 트랙을 찾을 수 없습니다");
 
         var sequence = project.Sequence;
         // Clips shorter than 1 are dropped and negative starts become 0. OrderBy is stable, so

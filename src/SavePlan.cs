@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using EVRARO.Media;
 
 namespace EVRARO.Editing;
 
@@ -21,3 +20,9 @@ public sealed record SavePlan(
 /// <summary>A cheaper way of achieving the save — what it produces, and the time and space it costs.</summary>
 public sealed record SaveFixOption(SaveFix Fix, string Label, SaveRoute Route, double Seconds,
     long Bytes, ProjectExportRequest Request);
+
+/// <summary>How a save writes its file, fastest first: the planner compares them.</summary>
+public enum SaveRoute { Copy, Partial, Full }
+
+/// <summary>A change to the request that makes a save faster.</summary>
+public enum SaveFix { TrackAndNoTimecode, CaptionTrack, RemoveTimecode, PartialBurn, SnapCuts, UseMp4 }

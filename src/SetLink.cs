@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 namespace EVRARO.Editing;
 
 /// <summary>영상과 소리 클립을 엮거나 푼다. Linked true이면 ClipIds의 영상 하나와 소리 클립들을 엮는다.</summary>
-public sealed record SetLink(IReadOnlyList<string> ClipIds, bool Linked) : EditCommand
+public sealed record SetLink(IReadOnlyList<string> ClipIds, bool Linked) : EditCommand("링크 바꿈")
 {
     public override EditResult Apply(Project project)
     {

@@ -1,4 +1,3 @@
-using EVRARO.Projects;
 
 namespace EVRARO.Editing;
 

@@ -402,3 +402,9 @@ namespace EVRARO.Editing
         }
     }
 }
+
+namespace EVRARO.Editing
+{
+    /// <summary>How <see cref="SourcePaths.Locate"/> found a source file.</summary>
+    public enum SourceFoundBy { None, Relative, Absolute, Search }
+}

@@ -175,3 +175,6 @@ public static class CaptionStyle
 
     public static Color ToColor(string? value, string fallback) => HexColor.ToColor(value, fallback);
 }
+
+/// <summary>수평 정렬 — 자막의 X 가 글자판의 왼쪽·가운데·오른쪽 중 어디인지.</summary>
+public enum CaptionAlign { Left, Center, Right }

@@ -8,8 +8,8 @@ public sealed record TimecodeOptions(bool Enabled = false,
     /// <summary>화면 폭 1920px 기준. 실제 크기는 화면 폭에 맞게 늘·줄어듭니다.</summary>
     double Size = 34,
     TimecodePlace Place = TimecodePlace.Top,
-    TimecodeRate Rate = TimecodeRate.Clip, double CustomFps = DefaultCustomFps,
-    string Color = DefaultColor, double Opacity = 100,
+    TimecodeRate Rate = TimecodeRate.Clip, double CustomFps = TimecodeOptions.DefaultCustomFps,
+    string Color = TimecodeOptions.DefaultColor, double Opacity = 100,
     bool ShowFrame = true, bool ShowTime = true) {
     /// <summary>
     /// Size is clamped to this range in Clean; a non-finite size falls back to 34.
@@ -85,3 +85,9 @@ public sealed record TimecodeOptions(bool Enabled = false,
     /// </summary>
     public double Alpha => OpacityField.Clean(Opacity) / 100.0;
 }
+
+public enum TimecodeFont { Analog, Default, Custom }
+
+public enum TimecodePlace { Top, Bottom }
+
+public enum TimecodeRate { Clip, Fps24, Fps30, Fps60, Custom }
