@@ -29,9 +29,12 @@ public sealed record PasteClips(IReadOnlyList<CopiedClip> Clips, long At) : Edit
                 // the id it was given.
                 if (!srcMap.TryGetValue(mc.SourceId, out var newId))
                 {
-                    // A source already in this project is preferred over the copied one, which is
-                    // only the fallback for clips from elsewhere.
-                    var src = ProjectQueries.FindSource(p, mc.SourceId) ?? c.Source;
+                    // A source already in this project is preferred over the copied one; an id names a
+                    // source only within its own project, so a copy from elsewhere under the same id
+                    // is another file and comes in as one.
+                    var own = ProjectQueries.FindSource(p, mc.SourceId);
+                    var src = own != null && (c.Source == null || own == c.Source || CommandHelpers.SamePath(own.AbsolutePath, c.Source.AbsolutePath))
+                        ? own : c.Source is { } copied ? copied with { Id = "" } : null;
                     if (src == null) return CommandHelpers.Refuse(project, "원본을 찾을 수 없어 붙이지 못했습니다 · " + mc.Name);
                     p = CommandHelpers.IncludeSource(p, src, ids, out var included);
                     srcMap[mc.SourceId] = newId = included.Id;
