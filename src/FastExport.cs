@@ -265,7 +265,7 @@ public static class FastExport
         var rate = project.Sequence.FrameRate;
         long Frame(decimal seconds) => (long)Math.Round(seconds * rate.Num / rate.Den);
         var (from, to) = (piece.Start + Frame(start) - piece.In, piece.Start + Frame(end) - piece.In);
-        var burn = new BurnOptions { Captions = request.PartialBurn, TempFolder = Path.GetDirectoryName(file) };
+        var burn = new BurnOptions { Captions = request.PartialBurn, TempFolder = Path.GetDirectoryName(file) ?? Path.GetTempPath() };
         var job = RenderCompiler.Instance.Compile(new RenderRequest(project, from, to, RenderPurpose.Export,
             project.Sequence.Width, project.Sequence.Height, Audio: false, Burn: burn, HardwareDecode: true));
         temps.AddRange(job.TempFiles);
