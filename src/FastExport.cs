@@ -37,7 +37,7 @@ public static class FastExport
         var pictures = clips.Where(c => c.Clip is VideoClip).ToList();
         if (pictures.Select(c => c.Track.Id).Distinct().Count() > 1) Add("영상 트랙이 둘 이상 보임");
         var pieces = Pieces(request);
-        if (pieces.Sum(p => p.Length) != to - from) Add("빈 곳이 있음");
+        if (pieces.Count == 0 || pieces.Sum(p => p.Length) != to - from) Add("빈 곳이 있음");
         foreach (var piece in pieces)
         {
             var source = piece.Source;
@@ -45,7 +45,7 @@ public static class FastExport
             else if (source.Width != sequence.Width || source.Height != sequence.Height || source.FrameRate != sequence.FrameRate
                 || Conform.SourceMatrix(source) != Conform.SequenceMatrix(sequence) || source.FullRange != Conform.FullRangeSequence(sequence))
                 Add("원본이 시퀀스와 다름");
-            if (string.Equals(source.Codec, "av1", StringComparison.OrdinalIgnoreCase) && (request.Format?.Container ?? "mp4") == "mov") Add(Av1MovReason);
+            if (string.Equals(source.Codec, "av1", StringComparison.OrdinalIgnoreCase) && (request.Format ?? new ExportFormat()).Kind.Id == "mov") Add(Av1MovReason);
             if (!request.SnapCuts && EdgeEncoder(source.Codec, source.Width, source.Height).Length == 0 && Sides(piece) > 0) Add(EdgeReason);
         }
         if (!request.Mute && !SoundFollowsPicture(project, clips)) Add("소리가 그림의 원본에서 오지 않음");
@@ -196,7 +196,7 @@ public static class FastExport
             var list = stem + ".txt";
             temps.Add(list);
             File.WriteAllText(list, string.Concat(segments.Select(s => "file '" + s.Replace("'", @"'\''") + "'\n")), new UTF8Encoding(false));
-            await RunFfmpegAsync(Join(request, list, request.Mute ? [] : audio, partial), total, null, token).ConfigureAwait(false);
+            await RunFfmpegAsync(Join(request, list, request.Mute ? [] : audio, pieces[0].Source.Codec, partial), total, null, token).ConfigureAwait(false);
             var format = request.Format ?? new ExportFormat();
             if (request.CaptionTrack)
                 await CaptionTrack.AttachAsync(partial, CaptionTrack.Build(project, request.From, request.To), format.Container, token).ConfigureAwait(false);
@@ -279,7 +279,7 @@ public static class FastExport
         => Math.Max(SavePlanner.MinBitrate, ProjectQueries.SourceVideoBitrate(source));
 
     /// <summary>The segments joined with their sound: each piece's own sound over the same seconds, encoded once.</summary>
-    private static List<string> Join(ProjectExportRequest request, string list, List<(MediaSource Source, decimal Seek, decimal Seconds)> audio, string output)
+    private static List<string> Join(ProjectExportRequest request, string list, List<(MediaSource Source, decimal Seek, decimal Seconds)> audio, string codec, string output)
     {
         var project = request.Project;
         var container = (request.Format ?? new ExportFormat()).Container;
@@ -303,7 +303,6 @@ public static class FastExport
         }
         else arguments.AddRange(["-map", "0:v:0"]);
         arguments.AddRange(["-c:v", "copy"]);
-        var codec = audio.Count > 0 ? audio[0].Source.Codec : "";
         if (string.Equals(codec, "hevc", StringComparison.OrdinalIgnoreCase)) arguments.AddRange(["-tag:v", "hvc1"]);
         arguments.AddRange(EncodeArguments.Tail(container, output));
         return arguments;
