@@ -4,6 +4,12 @@ public class ExportTests
 {
     static readonly TimecodeOptions NoTimecode = new();
 
+    sealed class Recorder : IProgress<double>
+    {
+        public readonly List<double> Values = [];
+        public void Report(double value) { lock (Values) Values.Add(value); }
+    }
+
     /// <summary>A 4 s H.264 clip with linked sound, keyframes every half second, opened as a project.</summary>
     static async Task<(Project Project, string Folder)> Opened()
     {
@@ -35,9 +41,9 @@ public class ExportTests
             .Apply(new AddCaption(project.Track(TrackKind.Subtitle).Id, 20, 30, "MMMM", new CaptionLook { X = 160, Y = 120, Size = 40, Color = "#00FF00" }));
         var output = Path.Combine(folder, "full.mp4");
         var request = new ProjectExportRequest(project, 10, 100, output, false, new PixelRect(0, 0, 200, 120), true, NoTimecode, new ExportFormat(Scale: 50)) { CaptionTrack = true };
-        var reported = new List<double>();
+        var reported = new Recorder();
 
-        await ClipExporter.RunAsync(request, new Progress<double>(reported.Add), CancellationToken.None);
+        await ClipExporter.RunAsync(request, reported, CancellationToken.None);
 
         Assert.Equal((100, 60, 30d), await Media.VideoStream(output));
         Assert.Equal(90 * 100 * 60 * 3, (await Media.Rgb(output)).Length);
@@ -50,12 +56,18 @@ public class ExportTests
         Assert.Equal(0, Green(60));
         Assert.Empty(Directory.GetFiles(folder, "*partial*"));
         Assert.Empty(Directory.GetFiles(folder, ".*"));
-        await Task.Delay(50);
-        Assert.Equal(1, reported.Max());
+        Assert.Equal(1, reported.Values.Max());
 
+        // Muted, uncropped, with a red timecode at the bottom.
         var muted = Path.Combine(folder, "muted.mp4");
-        await ClipExporter.RunAsync(request with { Output = muted, Mute = true, CaptionTrack = false }, null, CancellationToken.None);
+        var timecode = new TimecodeOptions(true, Size: 200, Place: TimecodePlace.Bottom, Color: "#FF0000");
+        await ClipExporter.RunAsync(request with { Output = muted, Mute = true, CaptionTrack = false, Crop = null, Captions = false, Timecode = timecode, Format = new ExportFormat() },
+            null, CancellationToken.None);
         Assert.Equal("h264", (await MediaTools.RunAsync("ffprobe", ["-v", "error", "-show_entries", "stream=codec_name", "-of", "csv=p=0", muted])).Trim());
+        var stamped = await Media.Rgb(muted);
+        int Red(int top, int bottom) => Enumerable.Range(top * 320, (bottom - top) * 320).Count(i => Media.Pixel(stamped, 320, 240, 40, i % 320, i / 320) is var (r, g, b) && r > g + 60 && r > b + 60);
+        Assert.True(Red(200, 240) > 50);
+        Assert.Equal(0, Red(0, 120));
     }
 
     [Fact]
