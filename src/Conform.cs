@@ -70,6 +70,13 @@ public static class Conform
         return extra;
     }
 
+    // A decoded sound input made into exactly `samples` samples of what audio goes out as: timed from zero, resampled, padded with silence where the source runs short.
+    public static string AudioSlice(SequenceSettings sequence, long samples)
+    {
+        var (rate, _, layout) = Audio(sequence);
+        return $"asetpts=PTS-STARTPTS,aresample={rate},aformat=sample_fmts=fltp:sample_rates={rate}:channel_layouts={layout},apad,atrim=end_sample={samples}";
+    }
+
     // What audio goes out as: the sequence's saved sample rate (8 to 192 kHz) and channel count (1 or 2); anything else falls back to 48000 Hz stereo.
     public static (int SampleRate, int Channels, string Layout) Audio(SequenceSettings sequence)
     {

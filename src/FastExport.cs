@@ -292,7 +292,7 @@ public static class FastExport
             arguments.AddRange(["-ss", Seconds(seek), "-t", Seconds(seconds + 1), "-i", source.ResolvedPath]);
             var samples = (long)Math.Round(seconds * sampleRate);
             parts.Add(source.HasAudio
-                ? graph.Source($"[{parts.Count + 1}:a]asetpts=PTS-STARTPTS,aresample={sampleRate},aformat=sample_fmts=fltp:sample_rates={sampleRate}:channel_layouts={layout},apad,atrim=end_sample={samples}", graph.Label("a"))
+                ? graph.Source($"[{parts.Count + 1}:a]" + Conform.AudioSlice(project.Sequence, samples), graph.Label("a"))
                 : graph.Source($"anullsrc=r={sampleRate}:cl={layout},atrim=end_sample={samples}", graph.Label("a")));
         }
         if (parts.Count > 0)

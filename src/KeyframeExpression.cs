@@ -14,8 +14,7 @@ public static class KeyframeExpression
         if (!value.IsAnimated) return (false, value.Value, []);
         var keys = Relevant(value.Keys, from, to);
         var first = value.Evaluate(from);
-        // Frames are whole, so the value only has to hold at each one of them: at most the keys' own
-        // frames and their ends decide, but a curve may pass through the same value, so every frame is read.
+        // A curve can come back to the value it started at, so every frame of the window is read.
         for (var frame = from + 1; frame < to; frame++)
             if (value.Evaluate(frame) != first) return (true, first, keys);
         return (false, first, keys);

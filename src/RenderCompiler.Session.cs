@@ -162,11 +162,7 @@ public sealed partial class RenderCompiler
                 return Silence(slice);
             var samples = Samples(slice);
             var input = AddInput(path, SourceSeconds(source, clip.In + slice.Offset), (decimal)(slice.Length + 1) * rate.Den / rate.Num, source: source);
-            var chain = new List<string>
-            {
-                $"[{input}:a]asetpts=PTS-STARTPTS,aresample={sampleRate},aformat=sample_fmts=fltp:sample_rates={sampleRate}:channel_layouts={layout}," +
-                $"apad,atrim=end_sample={samples}",
-            };
+            var chain = new List<string> { $"[{input}:a]" + Conform.AudioSlice(sequence, samples) };
             EffectTable.Audio(new AudioEffectContext(clip, slice.Offset, slice.Length, samples, rate, frame => rate.SampleAt(frame, sampleRate), chain));
             return graph.Source(string.Join(",", chain), graph.Label("a"));
         }
