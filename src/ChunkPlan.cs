@@ -78,10 +78,11 @@ public sealed class ChunkPlan
     public bool HasAudioIn(long from, long to)
     {
         if (to <= from) return false;
-        // A start outside every chunk gives -1, which is clamped to begin at chunk zero.
+        // A start outside every chunk gives -1, which is clamped to begin at chunk zero; chunks
+        // that end by the start are passed over.
         for (var i = System.Math.Max(0, AudioIndexAt(System.Math.Max(0, from)));
              i < Audio.Length && Audio[i].Start < to; i++)
-            if (!Audio[i].IsEmpty) return true;
+            if (!Audio[i].IsEmpty && Audio[i].End > from) return true;
         return false;
     }
 

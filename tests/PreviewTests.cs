@@ -18,6 +18,8 @@ public class ChunkPlanTests
         Assert.Equal((90L, 144000L, 16000), (plan.Audio[3].Start, plan.Audio[3].SampleStart, plan.Audio[3].SampleCount));
         Assert.All(plan.Audio.Zip(plan.Audio.Skip(1)), p => Assert.Equal(p.First.SampleEnd, p.Second.SampleStart));
         Assert.Equal(3, plan.AudioIndexAtSample(plan.Audio[3].SampleStart + 5));
+        Assert.True(plan.HasAudioIn(250, 260));
+        Assert.False(plan.HasAudioIn(plan.Length, plan.Length + 100));
         Assert.All(plan.Video, c => Assert.False(c.IsEmpty));
         Assert.Equal(plan.Video.Length, plan.Video.Select(c => c.Key).Distinct().Count());
     }
