@@ -93,7 +93,8 @@ public static class CaptionTrack
             // The stream index i counts subtitle streams in the output, not inputs; every stream
             // but the first has its default disposition cleared.
             args.AddRange(["-metadata:s:s:" + index, "language=" + files[i].Language, "-disposition:s:" + index, i == 0 ? "default" : "0"]);
-            if (files[i].Title.Length > 0) args.AddRange(["-metadata:s:s:" + index, "title=" + files[i].Title]);
+            // MP4 and MOV keep a stream's name only as its handler_name.
+            if (files[i].Title.Length > 0) args.AddRange(["-metadata:s:s:" + index, "title=" + files[i].Title, "-metadata:s:s:" + index, "handler_name=" + files[i].Title]);
         }
         return args;
     }

@@ -39,6 +39,7 @@ public static class ClipExporter
         {
             Region = request.Crop,
             Captions = request.Captions,
+            MeasureCaption = (clip, font) => CaptionStyle.Block(clip, font).Width,
             TimecodeFilterAt = request.Timecode is { Enabled: true, ShowsAny: true } timecode ? TimecodeFilter(timecode.Clean(), sequence.FrameRate) : null,
             TimecodeOrigin = request.From,
             OutputWidth = plan.Width,
@@ -73,8 +74,8 @@ public static class ClipExporter
         }
     }
 
-    /// <summary>"clip.mp4" is written as "clip.partial.mp4" until it is whole.</summary>
-    internal static string PartialPath(string output) => Path.ChangeExtension(output, ".partial" + Path.GetExtension(output));
+    /// <summary>"clip.mov" is written as "clip.partial.mp4" until it is whole, the name ExportFlow keeps free; the muxer is given apart.</summary>
+    internal static string PartialPath(string output) => Path.ChangeExtension(output, ".partial.mp4");
 
     /// <summary>
     /// A drawtext filter for the timecode: the time counted at the rate the options choose, and the frame number,

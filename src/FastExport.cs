@@ -265,12 +265,15 @@ public static class FastExport
         var rate = project.Sequence.FrameRate;
         long Frame(decimal seconds) => (long)Math.Round(seconds * rate.Num / rate.Den);
         var (from, to) = (piece.Start + Frame(start) - piece.In, piece.Start + Frame(end) - piece.In);
-        var burn = new BurnOptions { Captions = request.PartialBurn, TempFolder = Path.GetDirectoryName(file) ?? Path.GetTempPath() };
+        var burn = new BurnOptions { Captions = request.Captions && request.PartialBurn, MeasureCaption = (clip, font) => CaptionStyle.Block(clip, font).Width,
+            TempFolder = Path.GetDirectoryName(file) ?? Path.GetTempPath() };
         var job = RenderCompiler.Instance.Compile(new RenderRequest(project, from, to, RenderPurpose.Export,
             project.Sequence.Width, project.Sequence.Height, Audio: false, Burn: burn, HardwareDecode: true));
         temps.AddRange(job.TempFiles);
         var fps = Math.Clamp((int)Math.Round(rate.Value), 1, 240);
-        List<string> arguments = ["-v", "error", "-y", "-nostdin", .. job.GraphArguments(), .. EncodeArguments.BakeArguments(fps, encoder, SourceBitrate(piece.Source))];
+        var bitrate = SourceBitrate(piece.Source);
+        var video = encoder.EndsWith("_nvenc", StringComparison.Ordinal) ? EncodeArguments.BakeArguments(fps, encoder, bitrate) : EncodingProfile.SoftwareVideoArguments(fps, bitrate, encoder);
+        List<string> arguments = ["-v", "error", "-y", "-nostdin", .. job.GraphArguments(), .. video];
         arguments.AddRange(["-r", rate.ToString(), .. EncodeArguments.ColorTags(project.Sequence), "-f", SegmentMuxer(piece.Source.Codec), file]);
         await RunFfmpegAsync(arguments, 0, null, token).ConfigureAwait(false);
     }

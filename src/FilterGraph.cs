@@ -39,6 +39,6 @@ public sealed class FilterGraph
 
     public static string Number(decimal value) => value.ToString("0.##########", CultureInfo.InvariantCulture);
 
-    /// <summary>An expression as one option value: quoted against the graph's separators, its colons escaped against the option's.</summary>
-    public static string Expr(string expression) => "'" + expression.Replace("\\", "\\\\").Replace(":", "\\:") + "'";
+    /// <summary>An expression as one option value: quoted against the graph's separators, its colons escaped against the option's, a quote against both.</summary>
+    public static string Expr(string expression) => "'" + expression.Replace("\\", "\\\\").Replace(":", "\\:").Replace("'", "\\'\\''") + "'";
 }

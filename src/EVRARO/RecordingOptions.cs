@@ -55,13 +55,15 @@ public static class EncodingProfile
     public static int Bitrate(double fps, int width, int height)
         => (int)Math.Clamp(Math.Max(1, fps) * Math.Max(1, width) * Math.Max(1, height) * 0.1, 1_000_000, 250_000_000);
 
-    /// <summary>libx264 for sizes NVENC cannot take: the same bitrate, GOP of two seconds and 4:2:0.</summary>
-    public static string[] SoftwareVideoArguments(int fps, int bitrate)
+    /// <summary>A software encoder, libx264 for sizes NVENC cannot take: the same bitrate, GOP of two seconds and 4:2:0.</summary>
+    public static string[] SoftwareVideoArguments(int fps, int bitrate, string encoder = "libx264")
     {
         if (bitrate <= 0) bitrate = Bitrate(fps, 3840, 2160);
         string rate = bitrate.ToString(CultureInfo.InvariantCulture);
-        return ["-c:v", "libx264", "-preset", "medium", "-b:v", rate, "-maxrate", (bitrate * 2L).ToString(CultureInfo.InvariantCulture),
-            "-bufsize", (bitrate * 4L).ToString(CultureInfo.InvariantCulture), "-r", fps.ToString(CultureInfo.InvariantCulture),
+        // libsvtav1 numbers its presets and takes a max rate only at constant quality.
+        string[] cap = encoder == "libsvtav1" ? [] : ["-preset", "medium", "-maxrate", (bitrate * 2L).ToString(CultureInfo.InvariantCulture),
+            "-bufsize", (bitrate * 4L).ToString(CultureInfo.InvariantCulture)];
+        return ["-c:v", encoder, .. cap, "-b:v", rate, "-r", fps.ToString(CultureInfo.InvariantCulture),
             "-fps_mode", "cfr", "-g", (fps * 2).ToString(CultureInfo.InvariantCulture), "-pix_fmt", "yuv420p"];
     }
 }
