@@ -121,10 +121,11 @@ public sealed class AudioOutput : global::EVRARO.Editing.IAudioClockSource, Syst
     /// <summary>재생을 잠시 붙들거나 놓는다.</summary>
     /// <remarks>
     /// 붙들 때는 마지막으로 보고된 위치(없으면 마지막으로 뜻한 위치)에서 멈추고, 놓으면 그 자리에서 다시 낸다.
+    /// 멈춰 있을 때는 붙들지 않으므로 놓아도 소리를 내지 않는다.
     /// </remarks>
     public void Hold(bool hold)
     {
-        if (_disposed || hold == _held) return;
+        if (_disposed || hold == _held || (hold && !_wantPlay)) return;
         _held = hold;
         if (hold)
         {

@@ -144,9 +144,9 @@ public abstract class ParameterEffect : Effect
                     .Select(k => k.Value != Math.Clamp(k.Value, row.Min, row.Max) ? k with { Value = Math.Clamp(k.Value, row.Min, row.Max) } : k)
                     .GroupBy(k => k.At).Select(g => g.Last()).OrderBy(k => k.At).ToImmutableArray()
                 : [];
-            // The row is left as is only when its value and its keys both came through unchanged;
-            // any difference rewrites it.
-            if (value is not null && v.Equals(value.Value) && (!value.Keys.IsDefault && keys.SequenceEqual(value.Keys)))
+            // The row is left as is only when its value and its keys both came through unchanged
+            // and a row that cannot be animated holds no keys; any difference rewrites it.
+            if (value is not null && v.Equals(value.Value) && (!value.Keys.IsDefault && keys.SequenceEqual(value.Keys)) && (row.Animatable || keys.IsEmpty))
                 continue;
             // A row that cannot be animated loses all its keys, even valid ones.
             values = values.SetItem(key, (value ?? new AnimatedValue()) with { Value = v, Keys = row.Animatable ? keys : [] });

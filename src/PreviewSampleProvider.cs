@@ -151,7 +151,7 @@ public sealed class PreviewSampleProvider : ISampleProvider
                 // start 400, 2 channels gives 1200.
                 var from = (int)(_position - p.SampleStart) * _channels;
                 var got = Math.Clamp(data.Length - from, 0, take * _channels);
-                data.AsSpan(from, got).CopyTo(DeviceBuffer(buffer, at, got));
+                data.AsSpan(Math.Min(from, data.Length), got).CopyTo(DeviceBuffer(buffer, at, got));
                 // Stored data shorter than the piece leaves a tail that is zeroed rather than left
                 // with stale device data.
                 if (got < take * _channels) DeviceBuffer(buffer, at + got, take * _channels - got).Clear();

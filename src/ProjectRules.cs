@@ -601,7 +601,7 @@ public static class ProjectRules
             var keyframes = ImmutableArray.ToImmutableArray(
                 (value.Keys.IsDefault ? [] : value.Keys)
                 .Where(k => k is not null)
-                .Select(k => k with { Value = CleanTransformValue(property, k.Value)!.Value, Ease = Enum.IsDefined(k.Ease) ? k.Ease : EVRARO.Ease.Linear })
+                .Select(k => k with { Value = CleanTransformValue(property, k.Value) ?? Transform.DefaultOf(property), Ease = Enum.IsDefined(k.Ease) ? k.Ease : EVRARO.Ease.Linear })
                 .GroupBy(k => k.At)
                 .Select(g => g.Last())
                 .OrderBy(k => k.At));

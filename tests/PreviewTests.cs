@@ -189,6 +189,15 @@ public class SoundTests
         Assert.Equal(plan.Audio[2].SampleStart, provider.TimelineAt(buffer.Length / 2 - 1, out var waiting));
         Assert.True(waiting);
         Assert.All(buffer.Skip(plan.Audio[0].SampleCount * 2), s => Assert.Equal(0f, s));
+
+        // Stored data shorter than its piece plays out, then sounds as silence to the piece's end.
+        var shortStore = new AudioStore(1 << 24);
+        shortStore.Put(plan.Audio[0].Key, chunks[plan.Audio[0].Key][..2000]);
+        var shortProvider = new PreviewSampleProvider(48000, 2, shortStore, () => plan);
+        shortProvider.Start(0, 0, 144000, false);
+        var head = new float[6000];
+        for (var at = 0; at < head.Length; at += 2000) shortProvider.Read(head, at, 2000);
+        Assert.Equal(chunks[plan.Audio[0].Key][..2000].Concat(new float[4000]), head);
     }
 
     [Fact]
@@ -213,6 +222,11 @@ public class SoundTests
         Assert.True(await Until(() => output.TimelineSample) >= later);
         output.Stop();
         Assert.Null(output.TimelineSample);
+        // Holding and releasing while stopped starts nothing.
+        output.Hold(true);
+        output.Hold(false);
+        await Task.Delay(200);
+        Assert.Null(device.Played);
         output.Dispose();
         Assert.Null(device.Played);
     }

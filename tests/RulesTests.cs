@@ -95,6 +95,8 @@ public class RulesTests
     {
         Assert.Equal((100d, 0.01d, 1d), (ProjectRules.CleanTransformValue(TransformProperty.Zoom, 1e9)!.Value, ProjectRules.CleanTransformValue(TransformProperty.Zoom, 0)!.Value, ProjectRules.CleanTransformValue(TransformProperty.Opacity, 2)!.Value));
         Assert.Null(ProjectRules.CleanTransformValue(TransformProperty.PositionX, double.PositiveInfinity));
+        var broken = Transform.Identity.With(TransformProperty.Zoom, new AnimatedValue(2) { Keys = [new Keyframe { At = 5, Value = double.NaN }] });
+        Assert.Equal(Transform.DefaultOf(TransformProperty.Zoom), ProjectRules.CleanTransform(broken).Get(TransformProperty.Zoom)!.Keys[0].Value);
         var (fadeIn, fadeOut) = ProjectRules.FitFades(new Fade { Length = 30 }, new Fade { Length = 5 }, 30);
         Assert.Equal((30L, (Fade?)null), (fadeIn!.Length, fadeOut));
         Assert.Equal("#A0B1C2", ProjectRules.CleanColor(" a0b1c2 ", "#000000"));
