@@ -47,7 +47,7 @@ public sealed record AnimatedValue
     {
         if (Keys.IsDefaultOrEmpty) return Value;
         // This clamps everything before the first key. With a single key, this line returns that
-        // key's value for any `at` up to its time, and line 69 returns it for any later `at`.
+        // key's value for any `at` up to its time, and the last line returns it for any later `at`.
         if (at <= Keys[0].At) return Keys[0].Value;
         for (int i = 0; i < Keys.Length - 1; i++)
         {

@@ -3,8 +3,8 @@ using System.Linq;
 
 namespace EVRARO.Editing;
 
-/// <summary>이 클립의 파라미터 효과에서 그 자리의 키프레임을 지운다(UI-6e). 다른 자리도, 이 미디어도 바꾸지 않는다.
-/// 키프레임이 한 장뿐이면 그것을 지울 때 그 값의 정지값으로 접힌다. 그 정지값은 쓰기({@link SetEffectParam})처럼
+/// <summary>이 클립의 파라미터 효과에서 그 자리의 키프레임을 지운다. 다른 자리도, 이 미디어도 바꾸지 않는다.
+/// 키프레임이 한 장뿐이면 그것을 지울 때 그 값의 정지값으로 접힌다. 그 정지값은 쓰기(<see cref="SetEffectValue"/>)처럼
 /// 살균하지 않는다 — 있던 자료를 건드리지 않는다.</summary>
 public sealed record DeleteEffectKeyframe(string ClipId, string EffectId, string Key, long At) : EditCommand("키프레임 지움")
 {

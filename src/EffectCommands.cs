@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace EVRARO.Editing;
 
-/// <summary>클립에 효과를 더한다. 뜻: docs/editing.md#11-효과가-놓이는-자리와-명령.</summary>
+/// <summary>클립에 효과를 더한다.</summary>
 public sealed record AddEffect(string ClipId, string EffectId) : EditCommand("효과 더함")
 {
     public override EditResult Apply(Project project)
@@ -23,7 +23,7 @@ public sealed record AddEffect(string ClipId, string EffectId) : EditCommand("�
             return CommandHelpers.Refuse(project, $"{effect.Name} 은(는) 이 클립에 걸 수 없습니다");
         }
 
-        // 같은 효과를 같은 클립에 두 번 걸지 않는다. 뜻: docs/editing.md#10-관계가-어긋난-명령은-거절한다.
+        // 같은 효과를 같은 클립에 두 번 걸지 않는다.
         if (effect.EntryOf(media) is not null)
         {
             return new EditResult(project);
@@ -33,7 +33,7 @@ public sealed record AddEffect(string ClipId, string EffectId) : EditCommand("�
     }
 }
 
-/// <summary>클립에서 효과를 뺀다. 뜻: docs/editing.md#11-효과가-놓이는-자리와-명령.</summary>
+/// <summary>클립에서 효과를 뺀다.</summary>
 public sealed record RemoveEffect(string ClipId, string EffectId) : EditCommand("효과 뺌")
 {
     public override EditResult Apply(Project project)
@@ -62,7 +62,6 @@ public sealed record RemoveEffect(string ClipId, string EffectId) : EditCommand(
 /// <summary>
 /// 효과 값 하나를 바꾼다. 키프레임을 걸지 않은 값은 <paramref name="At"/> 을 무시하고 바꾸고,
 /// 키프레임을 건 값은 그 자리의 건반을 바꾸거나 <paramref name="At"/> 이 가리키는 자리에 건반을 만든다.
-/// 뜻: docs/editing.md#11-효과가-놓이는-자리와-명령, docs/parameter-effects.md#값-하나의-형태와-범위.
 /// </summary>
 public sealed record SetEffectValue(string ClipId, string EffectId, string Key, double Value, long? At = null)
     : EditCommand("효과 값 바꿈")
@@ -162,7 +161,7 @@ public sealed record SetEffectValue(string ClipId, string EffectId, string Key, 
 
 /// <summary>
 /// 효과 값 하나의 키프레임 사용을 켜고 끈다. 켜면 그 자리의 값 하나의 서식이 되고, 끄면 <paramref name="At"/> 의
-/// 값이 된다. 뜻: docs/parameter-effects.md#키프레임-서식의-성질, docs/editing.md#11-효과가-놓이는-자리와-명령.
+/// 값이 된다.
 /// </summary>
 public sealed record SetEffectKeyframing(string ClipId, string EffectId, string Key, bool On, long At)
     : EditCommand("효과 키프레임 정함")

@@ -2,7 +2,7 @@ namespace EVRARO.Editing;
 
 /// <summary>
 /// 효과 묶기 값이 바뀌는 명령이 같이 쓰는 끼워 넣기. 서식 값 하나를 바꾸는 일과, 키프레임에 매이지 않은 묶기 값을 바꾸는
-/// 일이 같은 갈아 넣기로 선다. 뜻: docs/editing.md#11-효과가-놓이는-자리와-명령.
+/// 일이 같은 갈아 넣기로 선다.
 /// </summary>
 internal static class EffectEdit
 {

@@ -40,7 +40,7 @@ public static class EncodeArguments
         // Max rate and buffer use long math, so 250 Mbit/s times four does not overflow int. The
         // GOP is two seconds, 60 frames at 30 fps.
         List<string> args = ["-c:v", codec, "-preset", "p4", "-tune", "hq", "-rc", "vbr", "-multipass", "qres", "-b:v", cap, "-maxrate", (bitrate * 2L).ToString(CultureInfo.InvariantCulture), "-bufsize", (bitrate * 4L).ToString(CultureInfo.InvariantCulture), "-r", fps.ToString(CultureInfo.InvariantCulture), "-fps_mode", "cfr", "-g", (fps * 2).ToString(CultureInfo.InvariantCulture), "-metadata", $"comment=AX-settings/{fps}/{codec}/{cap}", "-pix_fmt", "yuv420p"];
-        if (codec == "h264_nvenc") args.AddRange(["-profile:v", "high"]); // AX_M_01_004
+        if (codec == "h264_nvenc") args.AddRange(["-profile:v", "high"]);
         return [.. args];
     }
 

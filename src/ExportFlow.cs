@@ -18,9 +18,6 @@ public sealed record ExportOutcome(string? Output, string Status);
 /// <summary>
 /// Saving the opened project to a file, shared by the editor window and the preview window.
 /// </summary>
-/// <remarks>
-/// 아키텍처 §9.9 & §9.2
-/// </remarks>
 public static class ExportFlow
 {
     /// <summary>One request covering the whole working range, to a path the caller already chose.</summary>
@@ -70,9 +67,6 @@ public static class ExportFlow
     /// (100, 101…). A source named like our own product ("x_trim03") is
     /// saved under its real name, not "x_trim03_trim01", so repeated slicing keeps one tidy name.
     /// </summary>
-    /// <remarks>
-    /// 아키텍처 §9.3.4
-    /// </remarks>
     public static string NextTrimPath(string source, string folder, bool mute = false, string extension = ".mp4")
     {
         var name = Path.GetFileNameWithoutExtension(source);
@@ -100,9 +94,6 @@ public static class ExportFlow
     /// crop save has bare "_crop", later ones are numbered. A source that is itself a
     /// crop ("x_crop01") is extended from its root ("x"), not nested.
     /// </summary>
-    /// <remarks>
-    /// 아키텍처 §9.3.4
-    /// </remarks>
     public static string NextCropPath(string source, string folder, string extension = ".mp4")
     {
         var name = Path.GetFileNameWithoutExtension(source);
@@ -125,9 +116,6 @@ public static class ExportFlow
     /// Callers own "exporting…" and per-caller wording. Reports what it came to for its own
     /// caller to act on.
     /// </summary>
-    /// <remarks>
-    /// 아키텍처 §9.9
-    /// </remarks>
     public static async Task<ExportOutcome> RunAsync(Window owner, ProjectExportRequest request, Action<string> status, IProgress<double>? progress = null, CancellationToken token = default, Action? speedsChanged = null)
     {
         // No-range guard: an empty range is refused rather than saved as an empty file.
@@ -194,9 +182,6 @@ public static class ExportFlow
 /// Before a save re-encodes, the user is asked, with an estimated time range from how fast this
 /// machine re-baked before (<see cref="SaveSpeed.Bake"/>).
 /// </summary>
-/// <remarks>
-/// 아키텍처 §9.9
-/// </remarks>
 public static class SlowSave
 {
     /// <summary>The range the estimate is shown as.</summary>

@@ -8,8 +8,8 @@ namespace EVRARO.Editing
 	// EVRARO.Editing 가 소비하는 프로젝트 파일 (Project.schema.json) 의 루트.
 	//
 	// 형식 책임은 여기(EVRARO.Editing) 에 둔다 — Contracts 도 App 도 아니다. .NET DTO 가
-	// 직렬화 형상의 원본이고 schema/project.schema.json 은 이를 기술하는 문서이다
-	// (4.3 의 decision). 컴포넌트 간 형식 청약서는 cross-contracts/ 에서 갖는다.
+	// 직렬화 형상의 원본이고 schema/project.schema.json 은 이를 기술하는 문서이다.
+	// 컴포넌트 간 형식 청약서는 cross-contracts/ 에서 갖는다.
 	//
 	// 설계 원칙 — "편집 의도, 파생 데이터 없음":
 	//   편집 의도("무엇을 어디부터 어디까지 어떻게") 는 저장하고, 파생 데이터
@@ -41,7 +41,7 @@ namespace EVRARO.Editing
 		public SequenceSettings Sequence { get; init; } = new();
 
 		// 이 문서의 모든 자막 레인이 참조하는 표시 서체 계열. 설치된 폰트 중에서 고르므로,
-		// 문서 단위 단일 값일 때 저장 형식의 뜻이 흔들리지 않는다(컴포넌트 간 확정 약속 5).
+		// 문서 단위 단일 값일 때 저장 형식의 뜻이 흔들리지 않는다.
 		public string CaptionFont { get; init; } = "Malgun Gothic";
 
 		/// <summary>

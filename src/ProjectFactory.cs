@@ -4,7 +4,7 @@ using Ax = EVRARO;
 using SI = System.IO;
 using SR = System.Runtime.InteropServices;
 
-/// <summary>프로젝트 팩토리 · 원천 메타에서 트랙 · 클립 · 시트열을 세운다 (계약 §6.6).</summary>
+/// <summary>프로젝트 팩토리 · 원천 메타에서 트랙 · 클립 · 시트열을 세운다.</summary>
 public static class ProjectFactory
 {
     public static string AppName { get; } = "AX "
@@ -81,7 +81,7 @@ public static class ProjectFactory
         };
     }
 
-    /// <summary>계약 §6.6 영상 원천에서 완전한 프로젝트.</summary>
+    /// <summary>영상 원천에서 완전한 프로젝트.</summary>
     /// <param name="captions">동영상 곁에서 읽은 곁가사 · 시트열 자막 트랙 클립으로 승격된다.</param>
     /// <param name="tracks">트랙 종류별 이름 목록 · 없으면 기본값.</param>
     public static Project FromVideo(string path, Ax.SourceProbe probe,

@@ -1,6 +1,6 @@
 namespace EVRARO.Editing;
 
-/// <summary>루프 재생 범위를 <b>모두</b> 바꾼다(In·Out 함께, 둘은 한 쌍) — 같은 모양의 {@link SetMarks} 가 짝
+/// <summary>루프 재생 범위를 <b>모두</b> 바꾼다(In·Out 함께, 둘은 한 쌍) — 같은 모양의 <see cref="SetMarks"/> 가 짝
 /// 명령이다. 음수는 0 으로 당기고, 끝이 시작보다 앞이거나 같으면 거절한다.</summary>
 public sealed record SetLoopRange(long? In, long? Out) : EditCommand("선택 범위 바꿈")
 {
