@@ -28,7 +28,7 @@ public sealed record AddCaption(string TrackId, long Start, long Length,
         var caption = new CaptionClip
         {
             Id = pool.Take("c"),
-            Name = "자막",
+            Name = ProjectRules.CaptionClipName,
             Start = spot.Value.Start,
             Length = spot.Value.Length,
             Text = ProjectRules.CleanCaptionText(Text),
@@ -153,8 +153,8 @@ public sealed record SetCaptionFont(string Font) : EditCommand("자막 글꼴 �
     public override EditResult Apply(Project project)
     {
         // A blank name falls back to the default font; the length limit applies after trimming.
-        var cleaned = string.IsNullOrWhiteSpace(Font) ? "Malgun Gothic" : Font.Trim();
-        if (cleaned.Length > 64)
+        var cleaned = string.IsNullOrWhiteSpace(Font) ? ProjectRules.DefaultFont : Font.Trim();
+        if (cleaned.Length > ProjectRules.MaxCaptionFontLength)
             return CommandHelpers.Refuse(project, "글꼴 이름이 너무 깁니다");
         return cleaned == project.CaptionFont
             ? new EditResult(project)

@@ -29,13 +29,13 @@ public static class CaptionPlacing
             ?? (taken ?? []).OfType<CaptionClip>().FirstOrDefault();
         // 글 높이도 웹 보기에서 모니터로 옮겨 온 값을 따른다(높이/16 이 1.0배의 기준).
         // 엔진 한도(8~400)로 자른다.
-        var size = Math.Clamp(Math.Round(height / 16d), 8d, 400d);
+        var size = Math.Clamp(Math.Round(height / 16d), ProjectRules.MinCaptionSize, ProjectRules.MaxCaptionSize);
         // A non-finite or non-positive scale is ignored and the unscaled size is kept. The scaled
         // size is clamped to 8–400 again, so a 1080-high frame (size 68) at scale 10 still gives
         // 400.
         if (double.IsFinite(scale) && scale > 0)
         {
-            size = Math.Clamp(size * scale, 8d, 400d);
+            size = Math.Clamp(size * scale, ProjectRules.MinCaptionSize, ProjectRules.MaxCaptionSize);
         }
         var look = taste?.Look ?? new CaptionLook();
         return new CaptionLook

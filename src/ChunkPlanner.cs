@@ -69,7 +69,7 @@ public static class ChunkPlanner
     /// <paramref name="cache"/>가 있으면 조각 키 계산을 그쪽에 맡긴다.
     /// </remarks>
     public static ChunkPlan Plan(Project project, int canvasWidth, int canvasHeight,
-        int maxVideoFrames = 120, ChunkKeyCache? cache = null)
+        int maxVideoFrames = MaxVideoFrames, ChunkKeyCache? cache = null)
     {
         var context = new SliceContext(project, canvasWidth, canvasHeight);
         if (cache != null)

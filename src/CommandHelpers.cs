@@ -71,7 +71,7 @@ internal static class CommandHelpers {
         track = ProjectQueries.TrackAt(project, kind, index);
         // Indices outside 0..7 are never created; track stays null and the project is returned as
         // is.
-        if (track != null || index < 0 || index >= 8) return project;
+        if (track != null || index < 0 || index >= TrackKinds.MaxPerKind) return project;
         Project working = project;
         while (working.TracksOf(kind).Length <= index) working = AppendTrack(working, kind, ids, out _);
         track = ProjectQueries.TrackAt(working, kind, index);

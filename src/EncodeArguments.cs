@@ -35,7 +35,7 @@ public static class EncodeArguments
     {
         // Zero or negative means unset.
         if (bitrate <= 0) bitrate = 62_111_238;
-        bitrate = Math.Clamp(bitrate, 200_000, 250_000_000);
+        bitrate = Math.Clamp(bitrate, SavePlanner.MinBitrate, 250_000_000);
         string cap = bitrate.ToString(CultureInfo.InvariantCulture);
         // Max rate and buffer use long math, so 250 Mbit/s times four does not overflow int. The
         // GOP is two seconds, 60 frames at 30 fps.

@@ -27,7 +27,7 @@ public static class ExportFlow
         // switched on.
         var (from, to) = ProjectQueries.ExportRange(project, true);
         return new ProjectExportRequest(project, from, to, output, false, null, false,
-            new TimecodeOptions(false, TimecodeFont.Analog, "Consolas", 34, TimecodePlace.Top, TimecodeRate.Clip, 30, "#FFFFFF", 100, true, true),
+            new TimecodeOptions(),
             null, null);
     }
 
@@ -52,7 +52,7 @@ public static class ExportFlow
     public static double OutputPixels(ProjectExportRequest request)
     {
         var sequence = request.Project.Sequence;
-        var plan = ClipExporter.Plan(SavePlanner.ProfileFor(request.Project, request.From, request.To), (sequence.Width, sequence.Height), request.Crop, request.Format ?? new ExportFormat("mp4", 100, 100));
+        var plan = ClipExporter.Plan(SavePlanner.ProfileFor(request.Project, request.From, request.To), (sequence.Width, sequence.Height), request.Crop, request.Format ?? new ExportFormat());
         // Width × height × length: for example 1920×1080 over 10 units of range gives 20,736,000.
         return (double)plan.Width * plan.Height * (request.To - request.From);
     }

@@ -28,7 +28,7 @@ public sealed record MoveClips(IReadOnlyList<string> ClipIds, long Delta, int Tr
             if (slot < 0) return CommandHelpers.Refuse(project, TrackKinds.Label(track.Kind, 0) + " 보다 앞 트랙은 없습니다");
             // Slots are counted per track kind, so a shift past eight tracks of the same kind is
             // refused rather than creating a ninth.
-            if (slot >= 8) return CommandHelpers.Refuse(project, $"트랙은 종류마다 {8}개까지입니다");
+            if (slot >= TrackKinds.MaxPerKind) return CommandHelpers.Refuse(project, $"트랙은 종류마다 {TrackKinds.MaxPerKind}개까지입니다");
             // The project is threaded through each call so a track created for one clip is reused
             // by the next clip heading to the same slot.
             withTrack = CommandHelpers.EnsureTrack(withTrack, track.Kind, slot, pool, out var destination);

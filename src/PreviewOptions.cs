@@ -46,12 +46,12 @@ public sealed record PreviewOptions {
 	/// <summary>
 	/// The largest the composite's width or height is drawn at.
 	/// </summary>
-	public int MaxCanvasSide { get; init; } = 1280;
+	public int MaxCanvasSide { get; init; } = ChunkPlanner.MaxCanvasSide;
 
 	/// <summary>
 	/// Frames in one cached chunk.
 	/// </summary>
-	public int ChunkFrames { get; init; } = 120;
+	public int ChunkFrames { get; init; } = ChunkPlanner.MaxVideoFrames;
 
 	/// <summary>
 	/// How far ahead of the playhead the preview composites, so play has frames ready, seconds.

@@ -42,7 +42,7 @@ namespace EVRARO.Editing
 
 		// 이 문서의 모든 자막 레인이 참조하는 표시 서체 계열. 설치된 폰트 중에서 고르므로,
 		// 문서 단위 단일 값일 때 저장 형식의 뜻이 흔들리지 않는다.
-		public string CaptionFont { get; init; } = "Malgun Gothic";
+		public string CaptionFont { get; init; } = ProjectRules.DefaultFont;
 
 		/// <summary>
 		/// Starts empty rather than default, so code can enumerate it without an IsDefault check

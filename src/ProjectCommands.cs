@@ -19,7 +19,7 @@ public sealed record PasteClips(IReadOnlyList<CopiedClip> Clips, long At) : Edit
         {
             // The index limit of 8 per kind is checked before any track is created, which matches
             // the cap in AddTrack.
-            if (c.TrackIndex is < 0 or >= 8) return CommandHelpers.Refuse(project, "트랙은 종류마다 8개까지입니다");
+            if (c.TrackIndex is < 0 or >= TrackKinds.MaxPerKind) return CommandHelpers.Refuse(project, "트랙은 종류마다 8개까지입니다");
             p = CommandHelpers.EnsureTrack(p, c.Kind, c.TrackIndex, ids, out var track);
             if (track == null) return CommandHelpers.Refuse(project, "붙일 트랙을 만들 수 없습니다");
             Clip clip = c.Clip;
@@ -134,7 +134,7 @@ public sealed record AddTrack(TrackKind Kind) : EditCommand("트랙 더함")
     public override EditResult Apply(Project project)
     {
         if (!TrackKinds.IsKnown(Kind)) return CommandHelpers.Refuse(project, "알 수 없는 트랙 종류입니다");
-        if (ProjectQueries.TracksOf(project, Kind).Length >= 8) return CommandHelpers.Refuse(project, "트랙은 종류마다 8개까지입니다");
+        if (ProjectQueries.TracksOf(project, Kind).Length >= TrackKinds.MaxPerKind) return CommandHelpers.Refuse(project, "트랙은 종류마다 8개까지입니다");
         var ids = new IdPool(project);
         project = CommandHelpers.AppendTrack(project, Kind, ids, out _);
         return new(ids.Stamp(project));

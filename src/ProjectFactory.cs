@@ -136,9 +136,9 @@ public static class ProjectFactory
         // An explicit caption font wins, then the caption file's own font, then the fixed default.
         var captionFontName = !string.IsNullOrWhiteSpace(captionFont) ? captionFont!.Trim()
             : !string.IsNullOrWhiteSpace(captions?.Font) ? captions!.Font!.Trim()
-            : "Malgun Gothic";
+            : ProjectRules.DefaultFont;
         return new Project {
-            Schema = 1, App = AppName, NextId = next,
+            Schema = Project.CurrentSchema, App = AppName, NextId = next,
             Sequence = sequence, CaptionFont = captionFontName,
             Sources = [source], Tracks = [.. built], Marks = new Marks(), Output = new OutputSettings(),
         };
@@ -177,7 +177,7 @@ public static class ProjectFactory
             // The end is kept at least 0.1 s after the start even when that passes the source
             // duration; e.g. start 9.95 with duration 10 gives an end of 10.05 rather than an
             // empty line.
-            var te = System.Math.Clamp(ax.End, ts + 0.1, System.Math.Max(ts + 0.1, duration));
+            var te = System.Math.Clamp(ax.End, ts + Ax.Caption.MinLength, System.Math.Max(ts + Ax.Caption.MinLength, duration));
             // Font size uses the smaller axis scale so text never grows past the narrower stretch,
             // e.g. sx 1.5 and sy 1.0 give size times 1.0.
             var look = new CaptionLook { X = ax.X * sx, Y = ax.Y * sy, Size = ax.Size * System.Math.Min(sx, sy),
@@ -209,7 +209,7 @@ public static class ProjectFactory
         var startFrame = rate.RoundFrames(start);
         var endFrame = rate.RoundFrames(end);
         return new CaptionClip {
-            Id = "", Name = "자막", Start = System.Math.Max(0, startFrame),
+            Id = "", Name = ProjectRules.CaptionClipName, Start = System.Math.Max(0, startFrame),
             Length = System.Math.Max(1, endFrame - startFrame),
             Text = ProjectRules.CleanCaptionText(caption.Text),
             Look = LookOf(caption) };

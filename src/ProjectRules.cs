@@ -99,7 +99,7 @@ public static class ProjectRules
             var count = project.Tracks.Count(t => t is not null && t.Kind == kind);
             if (count < 1)
                 problems.Add(TrackKinds.Label(kind, 0) + " 트랙이 없습니다");
-            if (count > 8)
+            if (count > TrackKinds.MaxPerKind)
                 problems.Add($"{TrackKinds.Name(kind)} 트랙이 8개를 넘습니다");
         }
 
@@ -273,7 +273,7 @@ public static class ProjectRules
     public static string CleanColor(string? value, string fallback) => ColorText.Clean(value, fallback);
 
     /// <summary>자막 불투명도를 0~100 의 정수로 정돈한다 (유한한 수가 아니면 100).</summary>
-    public static double CleanCaptionOpacity(double value) => double.IsFinite(value) ? Math.Clamp(Math.Round(value), 0, 100) : MaxZoom;
+    public static double CleanCaptionOpacity(double value) => double.IsFinite(value) ? Math.Clamp(Math.Round(value), 0, 100) : 100;
 
     /// <summary>자막 글을 한도까지로 자른다 (없으면 기본 글).</summary>
     public static string CleanCaptionText(string? text)
@@ -351,7 +351,7 @@ public static class ProjectRules
         var trimmed = (name ?? "").Replace('\r', ' ').Replace('\n', ' ').Trim();
         // A negative index is raised to 0 before the default name is built.
         if (trimmed.Length == 0) return TrackKinds.DefaultName(kind, Math.Max(0, index));
-        return trimmed.Length <= 40 ? trimmed : trimmed[..40];
+        return trimmed.Length <= TrackKinds.MaxNameLength ? trimmed : trimmed[..TrackKinds.MaxNameLength];
     }
 
     /// <summary>원본의 색상행렬을 파일에 쓰는 형태로 다듬는다(MediaTools.CleanMatrix 의 형식)</summary>
@@ -414,7 +414,7 @@ public static class ProjectRules
             var taken = countByKind.GetValueOrDefault(track.Kind);
             // Tracks beyond the eighth of one kind are dropped in input order, so the earliest
             // eight survive.
-            if (taken >= 8)
+            if (taken >= TrackKinds.MaxPerKind)
             {
                 Note($"{TrackKinds.Name(track.Kind)} 트랙이 8개를 넘어 뒤 트랙을 뺐습니다 · {track.Name}");
                 continue;

@@ -22,7 +22,7 @@ public sealed record ReplaceCaptions(string TrackId, IReadOnlyList<CaptionClip> 
                 Start = Math.Max(0, c.Start),
                 Text = ProjectRules.CleanCaptionText(c.Text),
                 Look = ProjectRules.CleanLook(c.Look, sequence.Width, sequence.Height),
-                Name = string.IsNullOrEmpty(c.Name) ? "자막" : c.Name,
+                Name = string.IsNullOrEmpty(c.Name) ? ProjectRules.CaptionClipName : c.Name,
             })
             .OrderBy(c => c.Start)
             .ToList();

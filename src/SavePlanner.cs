@@ -50,7 +50,7 @@ public static class SavePlanner {
 	/// </remarks>
 	public static string BakeCodec(string sourceCodec, int width, int height) {
 		switch (sourceCodec.ToLowerInvariant()) {
-			case "h264" when width <= 4096 && height <= 4096: return "h264_nvenc";
+			case "h264" when width <= EncodingProfile.MaxNvencSide && height <= EncodingProfile.MaxNvencSide: return "h264_nvenc";
 			case "av1" when Av1Hardware: return "av1_nvenc";
 			default: return "hevc_nvenc";
 		}
@@ -104,7 +104,7 @@ public static class SavePlanner {
 		SequenceSettings sequence = project.Sequence;
 		long from = request.From, to = request.To;
 		double seconds = sequence.FrameRate.ToSeconds(Math.Max(0, to - from));
-		ExportFormat format = request.Format ?? new ExportFormat("mp4", 100, 100);
+		ExportFormat format = request.Format ?? new ExportFormat();
 		ExportPlan movePlan = ClipExporter.Plan(request.Profile ?? ProfileFor(project, from, to), (sequence.Width, sequence.Height), request.Crop, format);
 		long copiedBytes = SourceBytes(project, from, to, request.Mute);
 		long estimated = ClipExporter.EstimateBytes(movePlan.Profile, seconds, request.Mute);
@@ -137,7 +137,7 @@ public static class SavePlanner {
 		Project project = request.Project;
 		bool burning = request is { Captions: true } && project.ClipsIn(request.From, request.To).Any(hit => hit.Clip is CaptionClip);
 		ProjectExportRequest asTrack(ProjectExportRequest r) => r with { Captions = false, CaptionTrack = true };
-		ProjectExportRequest noTimecode(ProjectExportRequest r) => r with { Timecode = new TimecodeOptions(false, TimecodeFont.Analog, "Consolas", 34, TimecodePlace.Top, TimecodeRate.Clip, 30, "#FFFFFF", 100, true, true) };
+		ProjectExportRequest noTimecode(ProjectExportRequest r) => r with { Timecode = new TimecodeOptions() };
 		bool hasTimecode = request is { Timecode: { Enabled: true } tc } && tc.ShowsAny;
 		var builder = ImmutableArray.CreateBuilder<SaveFixOption>();
 		void offer(SaveFix fix, string label, ProjectExportRequest changed) {
@@ -160,8 +160,8 @@ public static class SavePlanner {
 		if (!request.SnapCuts && FastExport.Reasons(request).Contains("이 코덱은 자른 곳 앞뒤를 구울 수 없음"))
 			offer(SaveFix.SnapCuts, "키프레임에 맞춰 자르기", request with { SnapCuts = true });
 		// Offered only when the AV1-in-MOV reason is present and the container is not already MP4.
-		if ((request.Format ?? new ExportFormat("mp4", 100, 100)).Container != "mp4" && FastExport.Reasons(request).Any(reason => reason == "MOV 에는 AV1 이 들어가지 않음"))
-			offer(SaveFix.UseMp4, "MP4 로 바꾸기", request with { Format = (request.Format ?? new ExportFormat("mp4", 100, 100)) with { Container = "mp4" } });
+		if ((request.Format ?? new ExportFormat()).Container != "mp4" && FastExport.Reasons(request).Any(reason => reason == "MOV 에는 AV1 이 들어가지 않음"))
+			offer(SaveFix.UseMp4, "MP4 로 바꾸기", request with { Format = (request.Format ?? new ExportFormat()) with { Container = "mp4" } });
 		return builder.ToImmutable();
 	}
 

@@ -41,7 +41,7 @@ public sealed class TransformEffect : Effect
         new("positionY", "위치 Y",
             double.MinValue, double.MaxValue, 0, 1, "px", 1, true),
         new("zoom", "크기",
-            0.01, 100, 1, 0.01, "%", 100, true),
+            ProjectRules.MinZoom, ProjectRules.MaxZoom, 1, 0.01, "%", 100, true),
         new("rotation", "회전",
             double.MinValue, double.MaxValue, 0, 0.1, "°", 1, true),
         new("opacity", "불투명도",

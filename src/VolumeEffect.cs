@@ -29,7 +29,7 @@ public sealed class VolumeEffect : Effect
 
     public override IReadOnlyList<EffectRowDef> Rows { get; } =
     [
-        new("db", "볼륨", -96, 24, 0, 0.1, "dB", 1, false),
+        new("db", "볼륨", ProjectRules.MinVolumeDb, ProjectRules.MaxVolumeDb, 0, 0.1, "dB", 1, false),
     ];
 
     public override void Check(MediaClip clip, Action<string> problem)

@@ -32,11 +32,11 @@ public sealed class Caption
     public string Text { get; set; } = DefaultText;
     public double Size { get; set; } = 48;
 
-    public string Color { get; set; } = "#FFFFFF";
+    public string Color { get; set; } = CaptionStyle.DefaultColor;
 
     /// <summary>테두리 — 획의 색과 두께(글자 크기 대비).</summary>
-    public string Outline { get; set; } = "#000000";
-    public double OutlineWidth { get; set; } = 0.06;
+    public string Outline { get; set; } = CaptionStyle.DefaultOutline;
+    public double OutlineWidth { get; set; } = CaptionStyle.DefaultOutlineWidth;
 
     /// <summary>글자와 테두리의 투명도(0~100) — 100이 뚜렷하다.</summary>
     public double Opacity { get; set; } = 100;
@@ -71,8 +71,8 @@ public sealed class Caption
 
         Size = Math.Clamp(Size, MinSize, MaxSize);
 
-        Color = CaptionStyle.CleanColor(Color, "#FFFFFF");
-        Outline = CaptionStyle.CleanColor(Outline, "#000000");
+        Color = CaptionStyle.CleanColor(Color, CaptionStyle.DefaultColor);
+        Outline = CaptionStyle.CleanColor(Outline, CaptionStyle.DefaultOutline);
         OutlineWidth = double.IsFinite(OutlineWidth) ? Math.Clamp(OutlineWidth, 0, MaxOutline) : CaptionStyle.DefaultOutlineWidth;
         Opacity = OpacityField.Clean(Opacity);
         if (!Enum.IsDefined(Align)) Align = CaptionAlign.Center;

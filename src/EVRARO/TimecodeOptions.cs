@@ -26,7 +26,7 @@ public sealed record TimecodeOptions(bool Enabled = false,
     /// <summary>작성자가 고른 '내가 눈으로 볼 프레임 수'가 코드에 들어갑니다. 어떤 비율로 재든 맞춰 보입니다.</summary>
     public double FpsFor(double clipFps) => Rate switch {
         TimecodeRate.Fps24 => 24,
-        TimecodeRate.Fps30 => DefaultCustomFps,
+        TimecodeRate.Fps30 => 30,
         TimecodeRate.Fps60 => 60,
         TimecodeRate.Custom => CleanFps(CustomFps),
         _ => clipFps is >= 1 and <= MaxFps ? clipFps : 60,
