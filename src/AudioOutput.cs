@@ -9,7 +9,7 @@ namespace EVRARO.Editing;
 /// <remarks>
 /// 장치를 켜고 끄는 일은 처리 스레드 하나가 맡고, 다른 스레드는 뜻만 적는다.
 /// </remarks>
-public sealed class AudioOutput : global::EVRARO.Editing.IAudioClockSource, System.IDisposable
+public sealed class AudioOutput : IAudioClockSource, System.IDisposable
 {
     private readonly PreviewSampleProvider _provider;
     private readonly IAudioDevice _device;

@@ -116,10 +116,10 @@ public sealed record TrimClip(string ClipId, ClipEdge Edge, long NewEdge, bool R
         {
             var dir = Edge == ClipEdge.Start ? -delta : delta; // 오른쪽 클립만 민다, 왼쪽은 제 자리
             var shift = new Dictionary<string, long>(StringComparer.Ordinal);
-            var group_ids = group.Select(m => m.Clip.Id).ToHashSet(StringComparer.Ordinal);
+            var groupIds = group.Select(m => m.Clip.Id).ToHashSet(StringComparer.Ordinal);
             foreach (var trackId in group.Select(m => m.Track.Id).Distinct())
                 foreach (var clip in ProjectQueries.FindTrack(result, trackId).Clips)
-                    if (!group_ids.Contains(clip.Id) && clip.Start >= end) shift[clip.Id] = dir;
+                    if (!groupIds.Contains(clip.Id) && clip.Start >= end) shift[clip.Id] = dir;
             // If a push would separate linked clips, the whole trim is refused and the original
             // project is returned.
             if (CommandHelpers.CheckLinkedShifts(result, shift) is { } refusal) return CommandHelpers.Refuse(project, refusal);

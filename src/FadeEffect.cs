@@ -36,8 +36,8 @@ public sealed class FadeEffect : Effect
         // After a split the left piece keeps only the fade-in and the right piece only the
         // fade-out, each refit to its new length.
         var (fin, _) = ProjectRules.FitFades(left.FadeIn, null, left.Length, false);
-        var (_, out_) = ProjectRules.FitFades(null, right.FadeOut, right.Length, false);
-        return (left with { FadeIn = fin, FadeOut = null }, right with { FadeIn = null, FadeOut = out_ });
+        var (_, fout) = ProjectRules.FitFades(null, right.FadeOut, right.Length, false);
+        return (left with { FadeIn = fin, FadeOut = null }, right with { FadeIn = null, FadeOut = fout });
     }
     /// <summary>
     /// Trimming the start shrinks the fade-in first, since that is the end being cut.

@@ -69,8 +69,8 @@ public abstract class ParameterEffect : Effect
             }
             for (var i = 0; i < value.Keys.Length; i++)
             {
-                var key2 = value.Keys[i];
-                if (key2 is null || !double.IsFinite(key2.Value))
+                var keyframe = value.Keys[i];
+                if (keyframe is null || !double.IsFinite(keyframe.Value))
                 {
                     problem($"{Name} {row.Label} 키 값이 잘못됐습니다 · {clip.Id}");
                     // One bad key is reported once per row; the loop stops instead of repeating
@@ -79,7 +79,7 @@ public abstract class ParameterEffect : Effect
                 }
                 // Times must rise strictly: keys at 5 and 5, or at 5 then 3, are both reported
                 // here.
-                if (i > 0 && value.Keys[i - 1]?.At >= key2.At)
+                if (i > 0 && value.Keys[i - 1]?.At >= keyframe.At)
                 {
                     problem($"{Name} {row.Label} 키 시각이 겹치거나 차례가 아닙니다 · {clip.Id}");
                     break;

@@ -43,7 +43,7 @@ public static class Placement
       
       start = Math.Max( 0, start );
 
-      var anchors = lanes.Select( lane => (lane, an: start) ).ToList();
+      var anchors = lanes.Select( lane => (lane, anchor: start) ).ToList();
       // With delta 0, FitGroup returns how far every lane has to shift together until none is
       // covered.
       var at      = start + FitGroup( anchors, 0 );

@@ -1,8 +1,7 @@
 namespace EVRARO.Editing;
 
 using Ax = EVRARO;
-using SI = System.IO;
-using SR = System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 
 /// <summary>프로젝트 팩토리 · 원천 메타에서 트랙 · 클립 · 시트열을 세운다.</summary>
 public static class ProjectFactory
@@ -14,11 +13,11 @@ public static class ProjectFactory
     public static MediaSource SourceFrom(string path, Ax.SourceProbe probe)
     {
         System.ArgumentNullException.ThrowIfNull(probe);
-        var full = SI.Path.GetFullPath(path);
-        var info = new SI.FileInfo(full);
+        var full = Path.GetFullPath(path);
+        var info = new FileInfo(full);
         return new MediaSource {
             Id = "", Path = null, AbsolutePath = full,
-            Name = SI.Path.GetFileName(full),
+            Name = Path.GetFileName(full),
             Size = info.Exists ? info.Length : 0,
             Modified = info.Exists ? WholeSeconds(info.LastWriteTimeUtc) : default,
             Duration = double.IsFinite(probe.Duration) && probe.Duration > 0 ? probe.Duration : 0,
@@ -104,7 +103,7 @@ public static class ProjectFactory
         // At least one whole frame at the sequence rate and at least one of picture or sound are
         // required; otherwise the file is refused.
         if (frames < 1 || (!source.HasVideo && !source.HasAudio))
-            throw new SI.InvalidDataException("영상이 한 프레임보다 짧거나 그림 · 소리가 없습니다 · " + path);
+            throw new InvalidDataException("영상이 한 프레임보다 짧거나 그림 · 소리가 없습니다 · " + path);
         // A link id is made only when both picture and sound exist, so the two clips move
         // together; a source with one kind gets no link.
         var link = source.HasVideo && source.HasAudio ? Ban("L") : null;
@@ -113,14 +112,14 @@ public static class ProjectFactory
             // FindIndex returns -1 if no track of this kind exists, so the track name set must
             // give at least one Video, Audio and Subtitle track for the matching content.
             var ti = built.FindIndex(t => t.Kind == Ax.TrackKind.Video);
-            built[ti] = built[ti] with { Clips = SR.ImmutableCollectionsMarshal.AsImmutableArray(new Clip[] {
+            built[ti] = built[ti] with { Clips = ImmutableCollectionsMarshal.AsImmutableArray(new Clip[] {
                 new VideoClip { Id = Ban("c"), Name = source.Name,
                     Start = 0, Length = frames, SourceId = source.Id, In = 0, LinkId = link } }) };
         }
         if (source.HasAudio)
         {
             var ti = built.FindIndex(t => t.Kind == Ax.TrackKind.Audio);
-            built[ti] = built[ti] with { Clips = SR.ImmutableCollectionsMarshal.AsImmutableArray(new Clip[] {
+            built[ti] = built[ti] with { Clips = ImmutableCollectionsMarshal.AsImmutableArray(new Clip[] {
                 new AudioClip { Id = Ban("c"), Name = source.Name,
                     Start = 0, Length = frames, SourceId = source.Id, In = 0, LinkId = link } }) };
         }
@@ -129,7 +128,7 @@ public static class ProjectFactory
             var lines = CaptionClipsFrom(captions, sequence.FrameRate, source.Duration,
                 sequence.Width, sequence.Height);
             var si = built.FindIndex(t => t.Kind == Ax.TrackKind.Subtitle);
-            built[si] = built[si] with { Clips = SR.ImmutableCollectionsMarshal.AsImmutableArray(
+            built[si] = built[si] with { Clips = ImmutableCollectionsMarshal.AsImmutableArray(
                 System.Linq.Enumerable.ToArray(System.Linq.ImmutableArrayExtensions.Select(lines,
                     c => (Clip)(c with { Id = Ban("c") })))) };
         }
@@ -150,9 +149,9 @@ public static class ProjectFactory
         try
         {
             var side = Ax.CaptionFile.PathFor(videoPath);
-            return SI.File.Exists(side) ? Ax.CaptionFile.Read(side) : null;
+            return File.Exists(side) ? Ax.CaptionFile.Read(side) : null;
         }
-        catch (System.Exception ex) when (ex is SI.IOException or System.UnauthorizedAccessException
+        catch (System.Exception ex) when (ex is IOException or System.UnauthorizedAccessException
             or System.Text.Json.JsonException or System.NotSupportedException or System.ArgumentException)
         { return null; }
     }
@@ -232,6 +231,6 @@ public static class ProjectFactory
         for (var i = 1; i < lines.Count; i++)
             if (lines[i].Start < lines[i - 1].End)
                 lines[i] = lines[i] with { Start = lines[i - 1].End };
-        return SR.ImmutableCollectionsMarshal.AsImmutableArray(lines.ToArray());
+        return ImmutableCollectionsMarshal.AsImmutableArray(lines.ToArray());
     }
 }

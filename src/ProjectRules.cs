@@ -495,11 +495,11 @@ public static class ProjectRules
                 }
                 else usedIds.Add(id);
                 var named = clip.Name ?? "";
-                var clip2 = clip with { Id = id, Name = named };
+                var identified = clip with { Id = id, Name = named };
                 // Zero-length clips are dropped after they take an id, so that id stays reserved.
-                if (clip2.Length < 1) { Note("길이가 없는 클립을 뺐습니다 · " + trackLabel + " " + clip2.Name); continue; }
+                if (identified.Length < 1) { Note("길이가 없는 클립을 뺐습니다 · " + trackLabel + " " + identified.Name); continue; }
                 // A negative start is moved to 0 before overlaps are resolved below.
-                var start = clip2.Start < 0 ? clip2 with { Start = 0 } : clip2;
+                var start = identified.Start < 0 ? identified with { Start = 0 } : identified;
                 Clip? fixedClip = start switch
                 {
                     MediaClip media => CleanMedia(media, sourceIds, rate, trackLabel, Note),

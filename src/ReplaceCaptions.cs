@@ -45,8 +45,8 @@ public sealed record ReplaceCaptions(string TrackId, IReadOnlyList<CaptionClip> 
             // A blanked slot first reuses the ID of the old clip at the same index, if that ID is
             // free, and otherwise takes a fresh one from the pool.
             if (clips[i].Id.Length <= 0) {
-                var taken0 = i < track.Clips.Length ? track.Clips[i].Id : null;
-                clips[i] = clips[i] with { Id = taken0 is not null && taken.Add(taken0) ? taken0 : TakeFresh(pool, taken) };
+                var previousId = i < track.Clips.Length ? track.Clips[i].Id : null;
+                clips[i] = clips[i] with { Id = previousId is not null && taken.Add(previousId) ? previousId : TakeFresh(pool, taken) };
             }
         }
 
