@@ -38,7 +38,7 @@ public sealed record AddCaption(string TrackId, long Start, long Length,
         {
             Tracks = project.Tracks.Replace(track, track with
             {
-                Clips = [.. track.Clips.Add(caption).OrderBy<Clip, long>(c => c.Start)],
+                Clips = [.. track.Clips.Add(caption).OrderBy(c => c.Start)],
             }),
         };
         // The ids taken from the pool are stamped into the new project so later ids do not repeat

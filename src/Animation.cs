@@ -32,16 +32,11 @@ public sealed record SetTransformValue(
             return CommandHelpers.Refuse(project, "트랜스폼을 바꿀 영상 클립을 찾을 수 없습니다");
         }
 
-        double value;
+        // Cleaning may reject the value outright; only a value that passes is stored, so the
+        // raw Value is never written.
+        if (ProjectRules.CleanTransformValue(Property, Value) is not double value)
         {
-            // Cleaning may reject the value outright; only a value that passes is stored, so the
-            // raw Value is never written.
-            if (ProjectRules.CleanTransformValue(Property, Value) is not double n)
-            {
-                return CommandHelpers.Refuse(project, "트랜스폼 값이 수가 아닙니다");
-            }
-
-            value = n;
+            return CommandHelpers.Refuse(project, "트랜스폼 값이 수가 아닙니다");
         }
 
         var now = video.Transform.Get(Property);

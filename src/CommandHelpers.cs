@@ -24,7 +24,7 @@ internal static class CommandHelpers {
             // Lists arrive in edit order (appends go to the end), so each changed track is
             // re-sorted by start here.
             tracks[i] = tracks[i] with {
-                Clips = clips.OrderBy(c => (long)c.Start).ToArray().ToImmutableArray(),
+                Clips = clips.OrderBy(c => c.Start).ToImmutableArray(),
             };
         }
         return project with { Tracks = tracks.ToImmutable() };
@@ -41,7 +41,7 @@ internal static class CommandHelpers {
                 ImmutableArray<Clip> next = clips.SetItem(j, updated);
                 // Re-sort only when the start moved; a same-start change keeps the existing order.
                 if (updated.Start != clips[j].Start)
-                    next = next.OrderBy(x => (long)x.Start).ToArray().ToImmutableArray();
+                    next = next.OrderBy(x => x.Start).ToImmutableArray();
                 return project with { Tracks = project.Tracks.SetItem(i, project.Tracks[i] with { Clips = next }) };
             }
         }
@@ -137,7 +137,7 @@ internal static class CommandHelpers {
             if (!track.Clips.Any(c => shifts.ContainsKey(c.Id))) continue;
             tracks[t] = track with {
                 Clips = track.Clips.Select(c => shifts.TryGetValue(c.Id, out long s) && s != 0
-                    ? c with { Start = c.Start + s } : c).OrderBy(c => (long)c.Start).ToArray().ToImmutableArray(),
+                    ? c with { Start = c.Start + s } : c).OrderBy(c => c.Start).ToImmutableArray(),
             };
         }
         return project with { Tracks = tracks.ToImmutable() };

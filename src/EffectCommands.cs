@@ -208,8 +208,7 @@ public sealed record SetEffectKeyframing(string ClipId, string EffectId, string 
         {
             // Turning off keeps the value the keys give at At, so what plays at that time is
             // unchanged.
-            var held = current.Evaluate(At);
-            updated = new AnimatedValue(held);
+            updated = new AnimatedValue(current.Evaluate(At));
         }
 
         return new EditResult(EffectEdit.Put(project, media, entry, Key, updated));

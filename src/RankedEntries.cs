@@ -34,7 +34,7 @@ internal sealed class RankedEntries<TEntry> where TEntry : RankedEntry {
 	/// <summary>Marks <paramref name="entry"/> as the most recently used.</summary>
 	public void Touch (TEntry entry)
 	=>
-	((RankedEntry) entry).LastUsed = ++_clock;
+	entry.LastUsed = ++_clock;
 
 	/// <summary>
 	/// An entry to evict: the least recently used of the entries without a rank; failing that, the one

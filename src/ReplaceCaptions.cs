@@ -59,7 +59,7 @@ public sealed record ReplaceCaptions(string TrackId, IReadOnlyList<CaptionClip> 
         }
 
         // 바뀌는 게 없으면 원래 프로젝트를 그대로 돌려줍니다
-        if (clips.Count == track.Clips.Length && clips.Zip(track.Clips).All(x => ((Clip)x.First).Equals(x.Second))) return new EditResult(project, null);
+        if (clips.Count == track.Clips.Length && clips.Zip(track.Clips).All(x => x.First.Equals(x.Second))) return new EditResult(project, null);
 
         // AsImmutableArray wraps the array without copying it, so the array must not be touched
         // afterwards.

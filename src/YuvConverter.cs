@@ -37,7 +37,7 @@ public static class YuvConverter
         width * height + 2 * ((width + 1) / 2) * ((height + 1) / 2);
 
     /// <summary>Whether the AVX2 path is available.</summary>
-    public static bool Accelerated => System.Runtime.Intrinsics.X86.Avx2.IsSupported;
+    public static bool Accelerated => Avx2.IsSupported;
 
     /// <summary>
     /// The fixed-point coefficients of one colour at Q13 (8192): black level,
@@ -72,7 +72,7 @@ public static class YuvConverter
     /// <summary>
     /// The index must follow the Table order: BT.601 adds 2 and full range adds 1.
     /// </summary>
-    private static Coefficients For(YuvColor color) => Table[(color.Bt601 ? 2 : 0) + (color.FullRange == true ? 1 : 0)];
+    private static Coefficients For(YuvColor color) => Table[(color.Bt601 ? 2 : 0) + (color.FullRange ? 1 : 0)];
 
     public static unsafe void ToBgra(IntPtr yuv, IntPtr bgra, int width, int height, YuvColor color, bool simd = true)
     {
