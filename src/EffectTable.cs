@@ -83,7 +83,7 @@ public sealed class VideoEffectContext(
             : FilterGraph.Number(constant);
     }
 
-    public bool Moves(AnimatedValue value) => KeyframeExpression.Over(value, Offset, Offset + Length).Item1;
+    public bool Moves(AnimatedValue value) => KeyframeExpression.Over(value, Offset, Offset + Length).Animated;
 }
 
 public sealed class AudioEffectContext(

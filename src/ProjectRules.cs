@@ -540,7 +540,7 @@ public static class ProjectRules
 
         var result = new Project
         {
-            Schema = 1,
+            Schema = Project.CurrentSchema,
             App = project.App ?? "",
             NextId = next,
             Sequence = sequence,
@@ -629,7 +629,7 @@ public static class ProjectRules
         var bitrate = encoding.Bitrate <= 0 ? 0 : Math.Clamp(encoding.Bitrate, 1_000_000, 250_000_000);
         var audioKbps = EncodingProfile.AudioKbpsChoices.Contains(encoding.AudioKbps) ? encoding.AudioKbps : 192;
         var colorMatrix = CleanMatrix(sequence.ColorMatrix);
-        var fixedSequence = sequence with
+        return sequence with
         {
             Width = width,
             Height = height,
@@ -641,7 +641,6 @@ public static class ProjectRules
             ColorRange = (sequence.ColorRange ?? "").Trim().ToLowerInvariant() is "pc" ? "pc" : "tv",
             Encoding = encoding with { Codec = codec, Bitrate = bitrate, AudioKbps = audioKbps },
         };
-        return fixedSequence;
     }
 
     /// <summary>
@@ -685,7 +684,7 @@ public static class ProjectRules
     public static Project DissolveBrokenLinks(Project project, out ImmutableArray<string> dissolved)
     {
         // 링크 id 가 있는 클립을 링크 id 별로 모은다
-        var groups = ProjectQueries.AllClips(project).Select(t => t.Item2).OfType<MediaClip>()
+        var groups = ProjectQueries.AllClips(project).Select(t => t.Clip).OfType<MediaClip>()
             .Where(c => !string.IsNullOrEmpty(c.LinkId))
             .GroupBy(c => c.LinkId!, StringComparer.Ordinal);
         // 계약에 맞지 않는 묶음의 링크 id
@@ -708,7 +707,7 @@ public static class ProjectRules
     /// <summary>어떤 클립도 쓰지 않는 원본은 뺀다</summary>
     public static Project PruneSources(Project project)
     {
-        var used = ProjectQueries.AllClips(project).Select(t => t.Item2).OfType<MediaClip>()
+        var used = ProjectQueries.AllClips(project).Select(t => t.Clip).OfType<MediaClip>()
             .Select(c => c.SourceId).ToHashSet(StringComparer.Ordinal);
         // A source that no media clip references is removed, even when its id is valid.
         return project.Sources.All(s => used.Contains(s.Id))

@@ -54,7 +54,7 @@ public static class YuvConverter
             double c = color.FullRange ? 1.0 : 1.1383928571428572;
             // Every term must fit in a short for the 16-bit vector path. The largest is Bu for
             // BT.601 limited, about 2.017 * 8192 = 16525.
-            return new((short)(color.FullRange ? 0 : 16), Q(y), Q(c * 2 * (1 - kr)), Q(c * 2 * (1 - kb) * kb / kg),
+            return new(color.BlackLuma, Q(y), Q(c * 2 * (1 - kr)), Q(c * 2 * (1 - kb) * kb / kg),
                 Q(c * 2 * (1 - kr) * kr / kg), Q(c * 2 * (1 - kb)));
         }
     }
@@ -162,17 +162,17 @@ public static class YuvConverter
             Spread(b, out var b0, out var b1);
             for (int row = 0; row < rows; row++)
             {
-                byte* targeted = luma + row * width + x;
-                byte* outputted = output + (row * width + x) * 4;
+                byte* lumaAt = luma + row * width + x;
+                byte* outputAt = output + (row * width + x) * 4;
                 // The first 16 luma bytes pair with r0/g0/b0 and the next 16 with r1/g1/b1,
                 // following Spread's order.
                 var y0 = Avx2.MultiplyHighRoundScale(
-                    Avx2.ShiftLeftLogical(Avx2.Subtract(Avx2.ConvertToVector256Int16(targeted), black), 7), vy);
+                    Avx2.ShiftLeftLogical(Avx2.Subtract(Avx2.ConvertToVector256Int16(lumaAt), black), 7), vy);
                 var y1 = Avx2.MultiplyHighRoundScale(
-                    Avx2.ShiftLeftLogical(Avx2.Subtract(Avx2.ConvertToVector256Int16(targeted + 16), black), 7), vy);
-                Store(outputted, y0, r0, g0, b0, round, max, alpha);
+                    Avx2.ShiftLeftLogical(Avx2.Subtract(Avx2.ConvertToVector256Int16(lumaAt + 16), black), 7), vy);
+                Store(outputAt, y0, r0, g0, b0, round, max, alpha);
                 // Sixteen pixels of 4 bytes each take 64 bytes.
-                Store(outputted + 64, y1, r1, g1, b1, round, max, alpha);
+                Store(outputAt + 64, y1, r1, g1, b1, round, max, alpha);
             }
         }
     }
