@@ -37,7 +37,7 @@ public static class CaptionBurn
             var alpha = (int)Math.Round(255 * (1 - Math.Clamp(look.Opacity, 0, 100) / 100));
             events.Append(CultureInfo.InvariantCulture, $"Dialogue: {layer},{Time(start, rate)},{Time(end, rate)},Default,,0,0,0,,")
                 .Append(CultureInfo.InvariantCulture, $"{{\\an{an}\\pos({N(x)},{N(look.Y * scale + offsetY)})\\fs{N(size)}")
-                .Append(CultureInfo.InvariantCulture, $"\\b{(look.Bold ? 1 : 0)}\\i{(look.Italic ? 1 : 0)}\\1c{Color(look.Color, "#FFFFFF")}\\3c{Color(look.Outline, "#000000")}")
+                .Append(CultureInfo.InvariantCulture, $"\\b{(look.Bold ? 1 : 0)}\\i{(look.Italic ? 1 : 0)}\\1c{Color(look.Color, ProjectRules.DefaultColor)}\\3c{Color(look.Outline, ProjectRules.DefaultOutline)}")
                 .Append(CultureInfo.InvariantCulture, $"\\bord{N(Math.Max(0, look.OutlineWidth) * size)}\\shad{N(look.Shadow ? Math.Max(1, size * 0.05) : 0)}\\alpha&H{alpha:X2}&}}")
                 // libass has no escape for a backslash: a word joiner after it keeps "\n" or "\h" as written.
                 .Append(text.Replace("\\", "\\\u2060").Replace("{", "\\{").Replace("}", "\\}").Replace("\n", "\\N")).Append('\n');

@@ -9,9 +9,9 @@ namespace EVRARO.Editing;
 /// </summary>
 public static class FastExport
 {
-    const string BurnReason = "자막을 영상에 굽기";
+    internal const string BurnReason = "자막을 영상에 굽기";
     const string EdgeReason = "이 코덱은 자른 곳 앞뒤를 구울 수 없음";
-    const string Av1MovReason = "MOV 에는 AV1 이 들어가지 않음";
+    internal const string Av1MovReason = "MOV 에는 AV1 이 들어가지 않음";
 
     /// <summary>One kept part of a source on the picture track: its frames on the timeline and in the source.</summary>
     private sealed record Piece(MediaSource Source, long Start, long End, long In)
@@ -82,7 +82,8 @@ public static class FastExport
     {
         var rate = request.Project.Sequence.FrameRate;
         var gop = SourceKeys.AverageGop(source);
-        return BurnSpans(request).Sum(span => Pieces(request).Where(p => p.Source.Id == source.Id)
+        var pieces = Pieces(request).Where(p => p.Source.Id == source.Id).ToList();
+        return BurnSpans(request).Sum(span => pieces
             .Select(p => Math.Min(p.End, span.End) - Math.Max(p.Start, span.Start)).Where(n => n > 0).Sum(n => rate.ToSeconds(n) + gop));
     }
 

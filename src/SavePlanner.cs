@@ -120,7 +120,7 @@ public static class SavePlanner {
 			// Copy time grows with the whole file size plus re-encoding only around cuts.
 			time = SaveSpeed.Copy(bytes) + EdgeSeconds(request, seconds);
 			writtenBytes = bytes;
-		} else if (reasons is [var reason] && reason == "자막을 영상에 굽기" && FastExport.CanBurnPart(request)) {
+		} else if (reasons is [var reason] && reason == FastExport.BurnReason && FastExport.CanBurnPart(request)) {
 			double part = SaveSpeed.Copy(bytes) + PartSeconds(request);
 			// An explicit partial request wins even if slower than a full bake.
 			if (request is { PartialBurn: true } || part <= bake)
@@ -160,7 +160,7 @@ public static class SavePlanner {
 		if (!request.SnapCuts && FastExport.Reasons(request).Contains("이 코덱은 자른 곳 앞뒤를 구울 수 없음"))
 			offer(SaveFix.SnapCuts, "키프레임에 맞춰 자르기", request with { SnapCuts = true });
 		// Offered only when the AV1-in-MOV reason is present and the container is not already MP4.
-		if ((request.Format ?? new ExportFormat()).Container != "mp4" && FastExport.Reasons(request).Any(reason => reason == "MOV 에는 AV1 이 들어가지 않음"))
+		if ((request.Format ?? new ExportFormat()).Container != "mp4" && FastExport.Reasons(request).Any(reason => reason == FastExport.Av1MovReason))
 			offer(SaveFix.UseMp4, "MP4 로 바꾸기", request with { Format = (request.Format ?? new ExportFormat()) with { Container = "mp4" } });
 		return builder.ToImmutable();
 	}
